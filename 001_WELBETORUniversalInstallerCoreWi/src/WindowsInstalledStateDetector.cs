@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -87,7 +86,7 @@ public sealed class WindowsInstalledStateDetector : IInstalledStateDetector
         return InstalledStateEvaluator.EvaluateRegistry(check, null);
     }
 
-    private static IEnumerable<(RegistryKey hive, string subKey)> RegistryCandidates(InstalledCheck check)
+    internal static IEnumerable<(RegistryKey hive, string subKey)> RegistryCandidates(InstalledCheck check)
     {
         var isHkcu = check.Root.Equals("HKCU", StringComparison.OrdinalIgnoreCase);
         var primary = isHkcu ? Registry.CurrentUser : Registry.LocalMachine;
