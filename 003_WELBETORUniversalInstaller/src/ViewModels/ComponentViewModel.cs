@@ -85,7 +85,7 @@ public sealed partial class ComponentViewModel : ObservableObject
     private static string CardText(ComponentCardAction action) => action switch
     {
         ComponentCardAction.Installing => L10n.Get("StatusInstalling"),
-        ComponentCardAction.Installed => L10n.Get("InstalledAction"),
+        ComponentCardAction.AlreadyInstalled => L10n.Get("InstalledAction"),
         ComponentCardAction.Update => L10n.Get("UpdateAction"),
         _ => L10n.Get("InstallAction"),
     };

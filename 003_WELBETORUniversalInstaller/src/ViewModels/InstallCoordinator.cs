@@ -1,3 +1,4 @@
+using System.IO;
 using WELBETOR.UniversalInstaller.Core.Models;
 using WELBETOR.UniversalInstaller.Core.Services;
 using WELBETOR.UniversalInstaller.Core.Windows.Services;
@@ -21,7 +22,8 @@ public sealed class InstallCoordinator
     public InstallCoordinator(StartupOptions options)
     {
         _options = options;
-        _detector = OperatingSystem.IsWindows() ? new WindowsInstalledStateDetector() : new RegistryInstalledStateDetector();
+        // The probe detector answers "not installed" by itself off Windows.
+        _detector = new WindowsInstalledStateDetector();
         _legacyRemover = OperatingSystem.IsWindows()
             ? new WindowsLegacyInstallRemover(msg => App.Log(msg))
             : new NullLegacyInstallRemover();
@@ -41,9 +43,9 @@ public sealed class InstallCoordinator
         // Pinning embeds the catalog signer's public key, so an explicitly
         // supplied catalog (e.g. for testing against a beta feed) must be
         // signed with the matching private key.
-        var verifier = new EmbeddedSignatureVerifier("<RSAKeyValue><Modulus>tceosYKpVflps0jqVplRsEbM5TWzM7ienYxF59axjsC0JukaW0yng2D0mC3GdTeoDw6OtlpUrU8yhnZAx3suCPPVhtLyr9DLV1XH6gAOwHyqewOpB5HtJZFoWOcLGhRoz0mDdRstOFh+EnwxSWgkNUGBCv+pHx0v+l/Zesgcw1sgN01VXvGCy5ESeTGoinrW9vin08qMK7rtx1lPO8js2szqXTXqxF84coTEdTj8my2AdRU9N06FGmEuCvz2QdKuayR/aUBhOuVAHMm4AxU2kll7nAifHZVnYrQPVLmrXft7XYYZSMUSFREJvYL+oNiQwLpqNTW9HD6v+trAoh1P0sHgzN9K0Tfc2CsbPUdJS+5bQCxUgjU2CefDmi2G10XSt5GZn2Vgu6XeXjGxxCWOSfejTzJm8BVzwmlOsI6NtjZFzliZ9Hd4AnKJqCH3NcOVvg77uxKpsGsJynEOpBFP5+yGYo/pDOQHNKCUdf7+6PpQPV6RI1Z444wGHriUhFCl</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+        var verifier = new EmbeddedSignatureVerifier(EmbeddedCatalogKey.PublicKeyXml);
         var source = string.IsNullOrEmpty(_options.CatalogUrl)
-            ? "https://downloads.vendor.example/catalog/stable.json"
+            ? EmbeddedCatalogKey.DefaultCatalogUrl
             : _options.CatalogUrl;
         // The client is disposed when this method returns, so the loader must not be kept beyond
         // this call.
@@ -231,7 +233,7 @@ public sealed class InstallCoordinator
                 planned.LocalPayloadPath = await downloader.EnsurePayloadAsync(
                     payloadUrl,
                     component.Sha256,
-                    payloadSize: component.Size,
+                    expectedSize: component.Size,
                     progress: downloadProgress);
             }
             catch (PayloadDownloadException ex)

@@ -193,8 +193,8 @@ public sealed partial class MainViewModel : ObservableObject
         var summary = ComponentPicker.Summary(pendingCount, all.Count, selectedTotal);
         SummaryText = summary switch
         {
-            PickerSummary.Selection => L10n.Format("SummarySelected", pendingCount, ComponentViewModel.FormatSize(pendingBytes)),
-            PickerSummary.AllInstalled => L10n.Get("SummaryAllInstalled"),
+            PickerSummary.Selected => L10n.Format("SummarySelected", pendingCount, ComponentViewModel.FormatSize(pendingBytes)),
+            PickerSummary.AllCurrent => L10n.Get("SummaryAllInstalled"),
             _ => L10n.Get("SummaryNone"),
         };
         // The footer action gets new installs and updates separately. For example, 3 pending with
@@ -211,7 +211,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             Status = summary switch
             {
-                PickerSummary.AllInstalled => "",
+                PickerSummary.AllCurrent => "",
                 _ => L10n.Get("StatusSelect"),
             };
         }
@@ -220,7 +220,7 @@ public sealed partial class MainViewModel : ObservableObject
     private static string FooterText(ComponentCardAction action) => action switch
     {
         ComponentCardAction.Update => L10n.Get("UpdateAction"),
-        ComponentCardAction.Reinstall => L10n.Get("InstalledAction"),
+        ComponentCardAction.AlreadyInstalled => L10n.Get("InstalledAction"),
         _ => L10n.Get("InstallButton"),
     };
 
