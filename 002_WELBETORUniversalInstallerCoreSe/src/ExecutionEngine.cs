@@ -84,10 +84,8 @@ public sealed class ExecutionEngine(IEnumerable<InstallerExecutor> executors)
 
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
+        // Returns only once the redirected streams are drained as well, so no late line is lost.
         await process.WaitForExitAsync();
-        // The parameterless wait returns only once the redirected streams are drained, so no late
-        // line is lost.
-        process.WaitForExit();
 
         return FromExitCode(process.ExitCode, output.ToString(), error.ToString());
     }
