@@ -50,7 +50,18 @@ public sealed class InstallCoordinator
         // The client is disposed when this method returns, so the loader must not be kept beyond
         // this call.
         using var httpClient = HttpTransport.CreateClient();
-        ICatalogLoader loader = new OnlineCatalogLoader(httpClient, verifier, true);
+        // Only an absolute http(s) URL goes over the network; a local path, relative or absolute, or a
+        // file URI is read from disk, with its ".sig" beside it.
+        var isOnline = Uri.TryCreate(source, UriKind.Absolute, out var sourceUri)
+            && (sourceUri.Scheme == Uri.UriSchemeHttp || sourceUri.Scheme == Uri.UriSchemeHttps);
+        if (sourceUri is { IsFile: true })
+        {
+            source = sourceUri.LocalPath;
+        }
+
+        ICatalogLoader loader = isOnline
+            ? new OnlineCatalogLoader(httpClient, verifier, true)
+            : new FileCatalogLoader(verifier, true);
 
         status?.Report(L10n.Format("StatusLoadingCatalog", source));
         App.Log($"Catalog: loading from '{source}'");
