@@ -91,13 +91,14 @@ public sealed class DownloadManager : IDownloadManager, IDisposable
     }
 
     /// <summary>
-    /// Uses only the last URL path segment, unescaped, as the file name. Escaped separators such as
-    /// "%2F" are stripped by the second GetFileName, and the parent check rejects anything that
-    /// still resolves outside the cache.
+    /// Uses only the last URL path segment, unescaped, as the file name; the query and fragment of a
+    /// signed link are left out. Escaped separators such as "%2F" are stripped by the second
+    /// GetFileName, and the parent check rejects anything that still resolves outside the cache.
     /// </summary>
     private string CachePathFor(string payloadUrl)
     {
-        var fileName = Path.GetFileName(Uri.UnescapeDataString(Path.GetFileName(payloadUrl) ?? "payload.bin"));
+        var urlPath = Uri.TryCreate(payloadUrl, UriKind.Absolute, out var uri) ? uri.AbsolutePath : payloadUrl;
+        var fileName = Path.GetFileName(Uri.UnescapeDataString(Path.GetFileName(urlPath) ?? "payload.bin"));
         if (string.IsNullOrEmpty(fileName) || fileName is "." or "..")
         {
             fileName = "payload.bin";

@@ -56,6 +56,11 @@ public sealed class DownloadManagerTests : IDisposable
         Assert.Equal(path, again);
         Assert.Equal(_payload, File.ReadAllBytes(path));
         Assert.Single(server.Ranges);
+
+        // A signed link's query is no part of the cache name, so the cached payload is still reused.
+        var signed = await manager.EnsurePayloadAsync(server.BaseUrl + "setup.msi?expires=1765000000&sig=abc", Sha256, _payload.Length, null);
+        Assert.Equal(path, signed);
+        Assert.Single(server.Ranges);
     }
 
     [Fact]
