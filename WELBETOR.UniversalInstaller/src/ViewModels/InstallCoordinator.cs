@@ -211,7 +211,7 @@ public sealed class InstallCoordinator
                 // Already satisfied: there's nothing to install, but this
                 // component may still supersede an older one that does need
                 // removing.
-                if (await RemoveSupersededAsync(component, progress) is { } alreadyInstalledRemovalError)
+                if (await RemoveSupersededAsync(component, progress) is not null)
                 {
                     // A failed removal here is only reported as a warning.
                     progress.Report(L10n.Format("StatusLegacyRemovalFailedWarning", component.DisplayName));
