@@ -98,9 +98,9 @@ public sealed partial class MainViewModel : ObservableObject
             // only on that thread.
             var (catalog, entries) = await Task.Run(async () =>
             {
-                var cat = await _coordinator.LoadCatalogAsync(status);
+                var loadedCatalog = await _coordinator.LoadCatalogAsync(status);
                 var results = new List<(Core.Models.Category Cat, Core.Models.Component Comp, InstalledState State)>();
-                foreach (var category in cat.Categories)
+                foreach (var category in loadedCatalog.Categories)
                 {
                     foreach (var component in category.Components)
                     {
@@ -111,7 +111,7 @@ public sealed partial class MainViewModel : ObservableObject
                         results.Add((category, component, state));
                     }
                 }
-                return (cat, results);
+                return (loadedCatalog, results);
             });
 
             // Here we are back on the UI thread after the await, so the observable collections can
@@ -186,11 +186,10 @@ public sealed partial class MainViewModel : ObservableObject
         var all = Categories.SelectMany(c => c.Components).ToList();
         var pending = all.Where(c => c.IsSelected && !c.IsInstalled).ToList();
         var updates = pending.Count(c => c.NeedsUpdate);
-        // This counts installed items, not selected ones, and passes that count to the picker.
-        var selectedTotal = all.Count(c => c.IsInstalled);
+        var installedCount = all.Count(c => c.IsInstalled);
         var pendingCount = pending.Count;
         var pendingBytes = pending.Sum(c => c.Model.Size);
-        var summary = ComponentPicker.Summary(pendingCount, all.Count, selectedTotal);
+        var summary = ComponentPicker.Summary(pendingCount, all.Count, installedCount);
         SummaryText = summary switch
         {
             PickerSummary.Selected => L10n.Format("SummarySelected", pendingCount, ComponentViewModel.FormatSize(pendingBytes)),
@@ -199,7 +198,7 @@ public sealed partial class MainViewModel : ObservableObject
         };
         // The footer action gets new installs and updates separately. For example, 3 pending with
         // 1 update passes 2 and 1.
-        InstallButtonText = FooterText(ComponentPicker.FooterAction(pendingCount - updates, updates, all.Count, selectedTotal));
+        InstallButtonText = FooterText(ComponentPicker.FooterAction(pendingCount - updates, updates, all.Count, installedCount));
         // Stored before CanStartInstall is raised, so bindings read the new count.
         _pendingCount = pendingCount;
 
@@ -311,9 +310,9 @@ public sealed partial class MainViewModel : ObservableObject
             var current = new Progress<string>(SetActiveComponent);
             // The coordinator switches the bar between determinate and indeterminate through this
             // callback.
-            var busy = new Progress<bool>(active => IsProgressIndeterminate = active);
+            var installPhase = new Progress<bool>(active => IsProgressIndeterminate = active);
 
-            result = await _coordinator.InstallAsync(selected, status, progress, current, busy);
+            result = await _coordinator.InstallAsync(selected, status, progress, current, installPhase);
 
             // Refresh installed states to show what's now on disk.
             await RefreshInstalledStatesAsync();
@@ -441,13 +440,13 @@ public sealed partial class MainViewModel : ObservableObject
         }
         // Prefers the version detected after the install and falls back to the catalog version
         // when the component can't be found or reports none.
-        var firstLines = result.Completed.Select(c =>
+        var componentLines = result.Completed.Select(c =>
         {
-            var installed = Categories.SelectMany(cat => cat.Components)
+            var installedVersion = Categories.SelectMany(cat => cat.Components)
                 .FirstOrDefault(x => x.Id == c.Id)?.InstalledVersion ?? c.Version;
-            return L10n.Format("OutcomeComponentLine", c.DisplayName, installed);
+            return L10n.Format("OutcomeComponentLine", c.DisplayName, installedVersion);
         });
-        return L10n.Get("OutcomeSuccessIntro") + "\n\n" + string.Join("\n", firstLines);
+        return L10n.Get("OutcomeSuccessIntro") + "\n\n" + string.Join("\n", componentLines);
     }
 
     /// <summary>
